@@ -64,7 +64,8 @@ namespace NationalInstruments.WIFCore.Converters
             if ((!shouldNotExpectIndexedURL && (uri == "Home" || uri == string.Empty)) || uri == "Extensions")
             {
                 // This boolean is false when we are browsing to "Home" in LabVIEW Hyperlink navigation.
-                extensionName = uri;
+                // The empty URI of the first navigation is the Home page too.
+                extensionName = (uri == string.Empty) ? "Home" : uri;
             }
             else
             {
