@@ -582,7 +582,7 @@ public partial class MainPage : UserControl
             SetRebootButtonStatus();
             RefreshExtensions();
         }
-        else if (e.PropertyName == "Hostname")
+        else if (e.PropertyName == "Hostname" && _contentFrame.Source != null)
         {
             SetTitleText(_contentFrame.Source.ToString());
         }

@@ -35,18 +35,31 @@ namespace System.Windows
             return _values.TryGetValue(dp, out value) ? value : dp.DefaultValue;
         }
 
+        /// <summary>A local value replaces a one-way binding; a two-way binding passes it on.</summary>
         public void SetValue(DependencyProperty dp, object value)
+        {
+            BindingExpression binding;
+            if (Bindings.TryGetValue(dp, out binding) && !binding.IsTwoWay)
+            {
+                Bindings.Remove(dp);
+                binding.Detach();
+                binding = null;
+            }
+            object old = GetValue(dp);
+            SetValueCore(dp, value);
+            if (binding != null && !Equals(old, value))
+            {
+                binding.UpdateSource(value);
+            }
+        }
+
+        internal void SetValueCore(DependencyProperty dp, object value)
         {
             object old = GetValue(dp);
             _values[dp] = value;
             if (!Equals(old, value))
             {
                 OnValueChanged(dp, old, value);
-                BindingExpression binding;
-                if (Bindings.TryGetValue(dp, out binding))
-                {
-                    binding.UpdateSource(value);
-                }
             }
         }
 

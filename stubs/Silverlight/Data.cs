@@ -59,7 +59,6 @@ namespace System.Windows.Data
         private readonly DependencyProperty _property;
         private readonly Binding _binding;
         private readonly List<INotifyPropertyChanged> _watched = new List<INotifyPropertyChanged>();
-        private bool _updatingTarget;
 
         internal BindingExpression(DependencyObject target, DependencyProperty property, Binding binding)
         {
@@ -82,13 +81,23 @@ namespace System.Windows.Data
             return owner.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
         }
 
-        internal void Refresh()
+        internal bool IsTwoWay
+        {
+            get { return _binding.Mode == BindingMode.TwoWay; }
+        }
+
+        internal void Detach()
         {
             foreach (var watched in _watched)
             {
                 watched.PropertyChanged -= SourceChanged;
             }
             _watched.Clear();
+        }
+
+        internal void Refresh()
+        {
+            Detach();
 
             object value = _binding.Source ?? _target.InheritedDataContext;
             bool resolved = value != null;
@@ -114,15 +123,7 @@ namespace System.Windows.Data
                 value = _binding.Converter.Convert(value, _property.PropertyType, _binding.ConverterParameter, CultureInfo.CurrentUICulture);
             }
 
-            _updatingTarget = true;
-            try
-            {
-                _target.SetValue(_property, value);
-            }
-            finally
-            {
-                _updatingTarget = false;
-            }
+            _target.SetValueCore(_property, value);
         }
 
         private void Watch(object source)
@@ -143,7 +144,7 @@ namespace System.Windows.Data
         internal void UpdateSource(object value)
         {
             string[] steps = Steps;
-            if (_updatingTarget || _binding.Mode != BindingMode.TwoWay || steps.Length == 0)
+            if (steps.Length == 0)
             {
                 return;
             }

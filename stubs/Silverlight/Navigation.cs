@@ -102,13 +102,17 @@ namespace System.Windows.Controls
             complete(XamlLoader.CreateFromComponent(mapped));
         }
 
-        /// <summary>A frame shown without a navigation of its own goes to the empty URI.</summary>
+        /// <summary>
+        /// A frame shown without a navigation of its own goes to the page's fragment, as a browser
+        /// does; without a fragment that is the empty URI.
+        /// </summary>
         internal static void NavigateInitial(object root)
         {
             var frame = root as Frame;
             if (frame != null && !frame._navigationAsked)
             {
-                frame.Navigate(new Uri("", UriKind.Relative));
+                string fragment = Application.Current.Host.Source.Fragment.TrimStart('#');
+                frame.Navigate(new Uri(Uri.UnescapeDataString(fragment), UriKind.Relative));
             }
             var element = root as FrameworkElement;
             if (element != null)
