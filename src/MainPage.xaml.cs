@@ -1185,8 +1185,8 @@ public partial class MainPage : UserControl
     private void ClearOutstandingRequests()
     {
         // Aborting makes each pending callback fail, and their finally blocks remove them from the
-        // list after it has already been cleared.
-        foreach (HttpWebRequest request in _outstandingRequests)
+        // list, at once or later, so the loop runs over a copy.
+        foreach (HttpWebRequest request in _outstandingRequests.ToList())
         {
             if (request != null)
             {
