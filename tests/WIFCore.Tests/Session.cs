@@ -20,7 +20,8 @@ namespace WIFCore.Tests
         private static readonly string Root = FindRoot();
         private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
         private readonly List<string> _output = new List<string>();
-        private readonly Process _device;
+        private readonly List<string> _deviceOutput = new List<string>();
+        private Process _device;
         private Process _browser;
         private int _read;
 
@@ -30,8 +31,42 @@ namespace WIFCore.Tests
             Copy(Path.Combine(Root, "stubs/Device/bin", Configuration, "net10.0/data"), Data);
             Port = FreePort();
             prepare?.Invoke(this);
-            _device = Start("stubs/Device", "--port " + Port + " --root " + Data + " --reboot-seconds " + RebootSeconds, false);
-            Assert.Contains("listening", _device.StandardOutput.ReadLine());
+            StartDevice();
+        }
+
+        public void StartDevice()
+        {
+            lock (_deviceOutput)
+            {
+                _deviceOutput.Clear();
+            }
+            _device = Start("stubs/Device", "--port " + Port + " --root " + Data + " --reboot-seconds " + RebootSeconds, _deviceOutput);
+            DeviceSaid("listening");
+        }
+
+        /// <summary>Waits until the device has printed a line with the text.</summary>
+        public void DeviceSaid(string text, int seconds = 15)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!Lines(_deviceOutput).Any(l => l.Contains(text)))
+            {
+                Assert.True(DateTime.Now < end, "The device did not say \"" + text + "\":\n" + string.Join("\n", Lines(_deviceOutput)));
+                Thread.Sleep(50);
+            }
+        }
+
+        private static List<string> Lines(List<string> output)
+        {
+            lock (output)
+            {
+                return output.ToList();
+            }
+        }
+
+        public void StopDevice()
+        {
+            _device.Kill(true);
+            _device.WaitForExit();
         }
 
         public string Data { get; private set; }
@@ -46,7 +81,7 @@ namespace WIFCore.Tests
         /// <summary>Starts the Browser; a query string goes after the URL, then "Key=Value" and options.</summary>
         public Session Open(string query = "", string arguments = "")
         {
-            _browser = Start("stubs/Browser", Url + query + " " + arguments, true);
+            _browser = Start("stubs/Browser", "\"" + Url + query + "\" " + arguments, _output);
             return this;
         }
 
@@ -150,7 +185,7 @@ namespace WIFCore.Tests
             Directory.Delete(Data, true);
         }
 
-        private Process Start(string project, string arguments, bool collect)
+        private static Process Start(string project, string arguments, List<string> output)
         {
             string dll = Path.Combine(Root, project, "bin", Configuration, "net10.0", Path.GetFileName(project) + ".dll");
             var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + arguments)
@@ -161,13 +196,10 @@ namespace WIFCore.Tests
                 UseShellExecute = false,
             };
             Process process = Process.Start(info);
-            if (collect)
-            {
-                process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
-                process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-            }
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             return process;
         }
 
