@@ -70,8 +70,7 @@ namespace WIFCore.Tests
                 d.Element("DeviceInfo").Element("Hostname").Value = "unknown";
             })).Open())
             {
-                string page = session.ShowUntil("_deviceSettingsSection collapsed", "127.0.0.1:" + session.Port + " : Windows Import Framework");
-                Assert.DoesNotContain("_desktopSection collapsed", page);
+                string page = session.ShowUntil("_desktopSection\n", "_deviceSettingsSection collapsed", "127.0.0.1:" + session.Port + " : Windows Import Framework");
                 Assert.DoesNotContain("_rebootButton", page);
                 Assert.DoesNotContain("0A1B2C3D", page);
             }
