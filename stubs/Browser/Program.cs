@@ -22,6 +22,7 @@ namespace Browser
     {
         private readonly List<object> _shown = new List<object>();
         private MessageBoxResult _nextAnswer = MessageBoxResult.OK;
+        private volatile bool _messageShown;
 
         public IDictionary<string, string> QueryString { get; private set; }
 
@@ -69,6 +70,13 @@ namespace Browser
                 app.Host.Source = page;
                 app.RaiseStartup(initParams);
             });
+
+            // Commands wait for the page to load, as a person waits for the browser: until the
+            // root visual is shown or a message box has been answered, for ten seconds at most.
+            for (int i = 0; i < 200 && Application.Current.RootVisual == null && !browser._messageShown; i++)
+            {
+                Thread.Sleep(50);
+            }
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -278,6 +286,7 @@ namespace Browser
         public MessageBoxResult ShowMessage(string text, string caption, MessageBoxButton button)
         {
             Print("MessageBox: " + caption + ": " + text);
+            _messageShown = true;
             MessageBoxResult answer = button == MessageBoxButton.OKCancel ? _nextAnswer : MessageBoxResult.OK;
             _nextAnswer = MessageBoxResult.OK;
             return answer;
