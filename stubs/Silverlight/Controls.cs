@@ -207,10 +207,9 @@ namespace System.Windows.Controls
     {
     }
 
-    /// <summary>Toolkit control that overlays its content while busy.</summary>
+    /// <summary>Toolkit control that overlays its content while busy; nothing sets it busy here.</summary>
     public class BusyIndicator : ContentControl
     {
-        public bool IsBusy { get; set; }
     }
 
     public class Page : UserControl

@@ -153,7 +153,8 @@ namespace WIFCore.Tests
         {
             using (var session = new Session(s => Security(s, "Enabled")).Open())
             {
-                string page = session.ShowUntil("tooltip=\"Clock\"", "_rebootButton \"Restart\" disabled");
+                string page = session.ShowUntil("tooltip=\"Clock\"", "_rebootButton \"Restart\" disabled", "\"lab-controller : Windows Import Framework\"",
+                    "tag=\"" + session.Url + "Core/Help/en/WIFHelp.htm\"", "WIFCorePage");
                 Assert.DoesNotContain("_extensionsButton", page);
 
                 session.Send("click _loginButton");
