@@ -120,21 +120,7 @@ namespace Browser
         /// <summary>Runs the action on the UI thread and waits for it.</summary>
         private void OnUiThread(Action action)
         {
-            using (var done = new ManualResetEventSlim())
-            {
-                Dispatcher.Main.BeginInvoke(() =>
-                {
-                    try
-                    {
-                        action();
-                    }
-                    finally
-                    {
-                        done.Set();
-                    }
-                });
-                done.Wait();
-            }
+            new DispatcherSynchronizationContext(Dispatcher.Main).Send(_ => action(), null);
         }
 
         private void Command(string[] words)

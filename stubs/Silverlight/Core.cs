@@ -45,22 +45,23 @@ namespace System.Windows
                 binding.Detach();
                 binding = null;
             }
-            object old = GetValue(dp);
-            SetValueCore(dp, value);
-            if (binding != null && !Equals(old, value))
+            if (SetValueCore(dp, value) && binding != null)
             {
                 binding.UpdateSource(value);
             }
         }
 
-        internal void SetValueCore(DependencyProperty dp, object value)
+        /// <summary>Stores the value; true when it differs from the one before.</summary>
+        internal bool SetValueCore(DependencyProperty dp, object value)
         {
             object old = GetValue(dp);
             _values[dp] = value;
-            if (!Equals(old, value))
+            if (Equals(old, value))
             {
-                OnValueChanged(dp, old, value);
+                return false;
             }
+            OnValueChanged(dp, old, value);
+            return true;
         }
 
         internal virtual void OnValueChanged(DependencyProperty dp, object oldValue, object newValue)
