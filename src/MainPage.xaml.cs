@@ -144,13 +144,16 @@ public partial class MainPage : UserControl
         // If the developer chose a custom reboot timeout value, it will be applied here.  Default is 120 seconds.
         if (Application.Current.Resources.Contains("RebootTimeout"))
         {
-            // Only a FormatException falls back to the default. A negative or too large value
-            // throws OverflowException from the constructor.
+            // A value that is not a number, or is out of range, falls back to the default.
             try
             {
                 _rebootTimeout = UInt32.Parse(Application.Current.Resources["RebootTimeout"].ToString());
             }
             catch (FormatException)
+            {
+                _rebootTimeout = 120;
+            }
+            catch (OverflowException)
             {
                 _rebootTimeout = 120;
             }
@@ -711,7 +714,7 @@ public partial class MainPage : UserControl
     private bool ShouldShowExtension(ExtensionsViewModel @extension)
     {
         // If the extension is not enabled, it will not be visible to anyone.
-        if (!@extension.IsEnabled)
+        if (@extension == null || !@extension.IsEnabled)
         {
             return false;
         }
@@ -801,8 +804,8 @@ public partial class MainPage : UserControl
         Uri uri = e.Uri;
 
         ExtensionsVMURLConverter converter = new ExtensionsVMURLConverter();
-        // ConvertBack may return null for a URI that maps to no extension. ShouldShowExtension
-        // reads IsEnabled first, so it throws on null before reaching its own null check.
+        // ConvertBack may return null for a URI that maps to no extension; ShouldShowExtension
+        // then refuses it.
         ExtensionsViewModel extVM = converter.ConvertBack(uri.ToString(), typeof(ExtensionsViewModel), _customHomePage, null) as ExtensionsViewModel;
 
         e.Cancel = !ShouldDisplayExtensionContent(extVM);
@@ -1123,7 +1126,7 @@ public partial class MainPage : UserControl
             // the page is reloaded.
             _mainGrid.Visibility = Visibility.Collapsed;
             _waitDialog.Close();
-            MessageBox.Show(StringLibrary.RebootErrorText, StringLibrary.RebootErrorDialogText, MessageBoxButton.OK);
+            MessageBox.Show(StringLibrary.RebootErrorDialogText, StringLibrary.RebootErrorText, MessageBoxButton.OK);
         }
     }
 

@@ -414,7 +414,7 @@ namespace NationalInstruments.WIFCore.ViewModels
             set
             {
                 // The field changes immediately, but PropertyChanged for IsEnabled is raised only
-                // after the server confirms the change.
+                // after the server answers.
                 _IsEnabled = value;
                 ChangeIsEnabled();
             }
@@ -496,9 +496,10 @@ namespace NationalInstruments.WIFCore.ViewModels
             }
             else
             {
-                // Flips the field back to its value before the request. No PropertyChanged is
-                // raised, so bound controls keep showing the requested state.
+                // Flips the field back to its value before the request, so that bound controls
+                // show the device's state again.
                 this._IsEnabled = !this._IsEnabled;
+                NotifyPropertyChanged("IsEnabled");
             }
         }
 

@@ -49,7 +49,7 @@ namespace WIFCore.Tests
         [Fact]
         public void ThemeAndLogoApplyOrFallBackToTheDefaults()
         {
-            using (var session = new Session().Open("", "theme=WIF/theme.xaml logo=WIF/logo.png"))
+            using (var session = new Session().Open("", "theme=WIF/theme.xaml logo=WIF/logo.png RebootTimeout=-5"))
             {
                 session.ShowUntil("_banner brush=#FF003366", "_borderRect brush=#FFFFCC00", "_buttonBackground brush=#FFDDE6F0",
                     "_bannerLogo image=http://127.0.0.1:" + session.Port + "/WIF/logo.png");

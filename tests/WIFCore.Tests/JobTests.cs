@@ -96,6 +96,14 @@ namespace WIFCore.Tests
                 Assert.DoesNotContain("LogPage", page);
                 Assert.DoesNotContain("tooltip=\"Log\"", page);
             }
+
+            using (var session = new Session(s => Security(s, "Enabled")).Open("#/Gone;component/Views/Page.xaml"))
+            {
+                session.ShowUntil("_homeButton");
+                session.Send("click _homeButton");
+                session.ShowUntil("WIFCorePage");
+                Assert.DoesNotContain("Eval:", session.All());
+            }
         }
 
         [Fact]
@@ -120,11 +128,13 @@ namespace WIFCore.Tests
                 session.ShowUntil("_extensionsButton");
                 session.Send("click _extensionsButton");
                 string page = session.ShowUntil("\"Lists the device's log entries.\"");
+                string number = CheckBoxAfter(page, "TextBlock \"Log\"");
+                string box = page.Split('\n').First(l => l.StartsWith(number + " "));
                 session.StopDevice();
                 session.StartDevice();
-                session.Send("click " + CheckBoxAfter(page, "TextBlock \"Log\""));
+                session.Send("click " + number);
                 session.DeviceSaid("POST /niwif/extensions/Log 403");
-                Assert.DoesNotContain("tooltip=\"Log\"", session.Show());
+                Assert.DoesNotContain("tooltip=\"Log\"", session.ShowUntil(box + "\n"));
             }
         }
 
@@ -204,7 +214,7 @@ namespace WIFCore.Tests
             {
                 session.ShowUntil("_rebootButton \"Restart\"\n");
                 session.Send("click _rebootButton");
-                session.Expect("MessageBox: There was an error during the reboot.: Reboot Error", 30);
+                session.Expect("MessageBox: Reboot Error: There was an error during the reboot.", 30);
                 string page = session.Show();
                 Assert.Contains("_mainGrid collapsed", page);
                 Assert.DoesNotContain("WaitDialog", page);
