@@ -176,11 +176,11 @@ namespace NationalInstruments.WIFCore
 
         /// <summary>
         /// Registers one assembly per extension with the DynamicLoader kept under the "loader"
-        /// resource key. A null list registers nothing.
+        /// resource key. A null list, or one without extensions, registers nothing.
         /// </summary>
         private static void InitializeDynamicLoader(Extensions exts)
         {
-            if (exts != null)
+            if (exts != null && exts.Extension != null)
             {
                 // Initialize the Dynamic Loader with all the extensions
                 DynamicNavigation.Utilities.Loader.DynamicLoader loader = App.Current.Resources["loader"] as DynamicNavigation.Utilities.Loader.DynamicLoader;

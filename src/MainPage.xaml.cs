@@ -300,7 +300,13 @@ public partial class MainPage : UserControl
 
                 if (cp != null)
                 {
-                    BuildBlackList(cp);
+                    // The list is built on the UI thread, where the menu reads it, and the menu is
+                    // built again, since it may have been built before the list arrived.
+                    Dispatcher.BeginInvoke(() =>
+                    {
+                        BuildBlackList(cp);
+                        RefreshExtensions();
+                    });
                 }
             }
         }
@@ -315,7 +321,7 @@ public partial class MainPage : UserControl
     private void BuildBlackList(Personality personality)
     {
         // If the white list is defined, use it to build the black list.
-        if (personality.WhiteList.Length > 0)
+        if (personality.WhiteList != null && personality.WhiteList.Length > 0)
         {
             List<ExtensionsViewModel> whiteList = new List<ExtensionsViewModel>();
 
@@ -336,7 +342,7 @@ public partial class MainPage : UserControl
             // every extension is hidden.
             _blackList = extensions.Except(whiteList).ToList();
         }
-        else if (personality.BlackList.Length > 0)
+        else if (personality.BlackList != null && personality.BlackList.Length > 0)
         {
             foreach (string uri in personality.BlackList)
             {
@@ -385,9 +391,18 @@ public partial class MainPage : UserControl
 
                 // XAML must be parsed on the UI thread, and this callback does not run on it. The
                 // theme is used only when all three brushes are present.
+                // Markup that does not parse to a dictionary gives the default theme.
                 Dispatcher.BeginInvoke(() =>
                 {
-                    ResourceDictionary theme = XamlReader.Load(themeXAML) as ResourceDictionary;
+                    ResourceDictionary theme = null;
+
+                    try
+                    {
+                        theme = XamlReader.Load(themeXAML) as ResourceDictionary;
+                    }
+                    catch
+                    {
+                    }
 
                     if (theme != null)
                     {
@@ -405,6 +420,10 @@ public partial class MainPage : UserControl
                             _borderRect.Fill = bannerDiv;
                             _buttonBackground.Background = navBG;
                         }
+                    }
+                    else
+                    {
+                        ApplyDefaultTheme();
                     }
                 });
             }
@@ -483,8 +502,7 @@ public partial class MainPage : UserControl
     public void MakeHeartbeatRequest()
     {
         // The older ping is aborted before a new one starts. Its callback then fails, and its
-        // finally block sets _heartbeatRequest to null, which can clear the reference to the newer
-        // request.
+        // finally block leaves the reference to the newer request in place.
         if (_heartbeatRequest != null)
         {
             try
@@ -550,8 +568,8 @@ public partial class MainPage : UserControl
             }
 
             // This is cleared on success and on failure alike. Otherwise HeartbeatTimerTick would
-            // never send another ping.
-            _heartbeatRequest = null;
+            // never send another ping. A newer request that has replaced this one stays.
+            System.Threading.Interlocked.CompareExchange(ref _heartbeatRequest, null, request);
         }
     }
 
@@ -1019,9 +1037,11 @@ public partial class MainPage : UserControl
     // Launch the help page from the button tag
     private void HelpButtonClick(object sender, RoutedEventArgs e)
     {
-        // The tag is set only after a page has loaded. A click before that casts null, and
-        // Navigate gets no address.
-        HtmlPage.Window.Navigate((Uri)_helpButton.Tag, "_blank");
+        // The tag is set only after a page has loaded; a click before that does nothing.
+        if (_helpButton.Tag != null)
+        {
+            HtmlPage.Window.Navigate((Uri)_helpButton.Tag, "_blank");
+        }
     }
     #endregion Extension Navigation Menu
 
@@ -1136,7 +1156,11 @@ public partial class MainPage : UserControl
         HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
         request.Method = "GET";
 
-        _outstandingRequests.Add(request);
+        // Pings are added and removed on the UI thread and on the callbacks' pool threads.
+        lock (_outstandingRequests)
+        {
+            _outstandingRequests.Add(request);
+        }
 
         // Start the response call, tracking the start time of this request.
         request.BeginGetResponse(ResponseCallCallback, new PingRequestArgs() { Request = request, StartTime = DateTime.Now });
@@ -1181,23 +1205,29 @@ public partial class MainPage : UserControl
         finally
         {
             // Remove at the end no matter what happens with the code above
-            _outstandingRequests.Remove(request);
+            lock (_outstandingRequests)
+            {
+                _outstandingRequests.Remove(request);
+            }
         }        
     }
 
     private void ClearOutstandingRequests()
     {
         // Aborting makes each pending callback fail, and their finally blocks remove them from the
-        // list, at once or later, so the loop runs over a copy.
-        foreach (HttpWebRequest request in _outstandingRequests.ToList())
+        // list, at once or later, so the loop runs over a copy, taken under the list's lock.
+        lock (_outstandingRequests)
         {
-            if (request != null)
+            foreach (HttpWebRequest request in _outstandingRequests.ToList())
             {
-                request.Abort();
+                if (request != null)
+                {
+                    request.Abort();
+                }
             }
-        }
 
-        _outstandingRequests.Clear();
+            _outstandingRequests.Clear();
+        }
     }
         
     private class PingRequestArgs

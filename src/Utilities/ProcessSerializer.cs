@@ -25,7 +25,11 @@ namespace NationalInstruments.WIFCore.Utilities
 
         public void Enqueue(QElement el)
         {
-            _queue.Enqueue(el);
+            // The queue is shared by the caller, the worker thread and the UI thread.
+            lock (_queue)
+            {
+                _queue.Enqueue(el);
+            }
         }
 
         public class QElement
@@ -36,7 +40,10 @@ namespace NationalInstruments.WIFCore.Utilities
 
         QElement Dequeue()
         {
-            return _queue.Dequeue();
+            lock (_queue)
+            {
+                return _queue.Dequeue();
+            }
         }
 
         public void ItemProcessed()
@@ -59,7 +66,11 @@ namespace NationalInstruments.WIFCore.Utilities
                     // or the next item never runs.
                     serializer._event.Reset();
 
-                    QElement head = serializer._queue.Peek();
+                    QElement head;
+                    lock (serializer._queue)
+                    {
+                        head = serializer._queue.Peek();
+                    }
 
                     if (head.op == "process" && (head.action != null))
                     {

@@ -32,7 +32,7 @@ namespace NationalInstruments.WIFCore.ViewModels
             // Each call appends to the shared static lists without clearing them, so calling this
             // twice duplicates every entry.
             ExtensionsViewModel ext;
-            foreach (var extension in model.Extension)
+            foreach (var extension in model.Extension ?? new ExtensionsExtension[0])
             {
                 ext = new ExtensionsViewModel(extension);
                 // Every extension goes into both lists: this one backs FindExtension, the other
@@ -443,14 +443,22 @@ namespace NationalInstruments.WIFCore.ViewModels
             changeRequest.ContentType = "application/x-www-form-urlencoded";
             changeRequest.BeginGetRequestStream(asTask =>
             {
-                var stream = changeRequest.EndGetRequestStream(asTask);
-                var writer = new StreamWriter(stream);
-                // The form body is "&IsEnabled=True" or "&IsEnabled=False". The value is read from
-                // the property when the request stream opens.
-                writer.Write("&IsEnabled=" + (IsEnabled ? "True" : "False"));
-                writer.Flush();
-                stream.Close();
-                changeRequest.BeginGetResponse(ChangeIsEnabledComplete, new ChangeCompleteArgs(changeRequest, context));
+                try
+                {
+                    var stream = changeRequest.EndGetRequestStream(asTask);
+                    var writer = new StreamWriter(stream);
+                    // The form body is "&IsEnabled=True" or "&IsEnabled=False". The value is read from
+                    // the property when the request stream opens.
+                    writer.Write("&IsEnabled=" + (IsEnabled ? "True" : "False"));
+                    writer.Flush();
+                    stream.Close();
+                    changeRequest.BeginGetResponse(ChangeIsEnabledComplete, new ChangeCompleteArgs(changeRequest, context));
+                }
+                catch (WebException)
+                {
+                    // A device that can't be reached refuses the change, as a failed response does.
+                    context.Post(ChangeIsEnabledCallback, false);
+                }
             }, changeRequest);
         }
 

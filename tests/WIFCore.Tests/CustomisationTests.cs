@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -44,6 +45,16 @@ namespace WIFCore.Tests
                 string page = session.ShowUntil("_extensionsButton", "_rebootButton \"Restart\"\n");
                 Assert.DoesNotContain("tooltip=\"Clock\"", page);
             }
+
+            // A black list alone, arriving after the menu was built, still hides its extension.
+            using (var session = new Session(s => Process.Start("mkfifo", Path.Combine(s.Data, "WIF/late.xml")).WaitForExit()).Open("", "personality=WIF/late.xml"))
+            {
+                session.ShowUntil("tooltip=\"Clock\"", "_rebootButton \"Restart\"\n");
+                File.WriteAllText(Path.Combine(session.Data, "WIF/late.xml"), "<Personality><BlackList><Extension>ExampleClock</Extension></BlackList></Personality>");
+                session.DeviceSaid("GET /WIF/late.xml 200");
+                session.Send("wait 1");
+                Assert.DoesNotContain("tooltip=\"Clock\"", session.Show());
+            }
         }
 
         [Fact]
@@ -64,6 +75,15 @@ namespace WIFCore.Tests
                     "_bannerLogo image=Images/NI_Logo_White.png", "WIFCorePage");
                 session.DeviceSaid("GET /WIF/missing.png 404");
                 Assert.Contains("_bannerLogo image=Images/NI_Logo_White.png", session.Show());
+            }
+
+            foreach (string theme in new[] { "<ResourceDictionary", "<SolidColorBrush xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" />" })
+            {
+                using (var session = new Session(s => File.WriteAllText(Path.Combine(s.Data, "WIF/bad.xaml"), theme)).Open("", "theme=WIF/bad.xaml"))
+                {
+                    session.ShowUntil("_banner brush=#FF2B2B2B", "_borderRect brush=#FF7FA800", "_buttonBackground brush=#FFE6E6E6");
+                    Assert.DoesNotContain("Eval:", session.All());
+                }
             }
         }
     }
