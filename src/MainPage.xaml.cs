@@ -279,7 +279,7 @@ public partial class MainPage : UserControl
                 personalityURI = personalityURI.Insert(0, "/");
             }
 
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.CreateHttp(App.HttpScheme + App.ServerIP + personalityURI);
+            HttpWebRequest request = HttpWebRequest.CreateHttp(App.HttpScheme + App.ServerIP + personalityURI);
             request.BeginGetResponse(ListResponseCallback, request);
         }
     }
@@ -367,7 +367,7 @@ public partial class MainPage : UserControl
                 themeURI = themeURI.Insert(0, "/");
             }
 
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.CreateHttp(App.HttpScheme + App.ServerIP + themeURI);
+            HttpWebRequest request = HttpWebRequest.CreateHttp(App.HttpScheme + App.ServerIP + themeURI);
             request.BeginGetResponse(ThemeResponseCallback, request);
         }
         else
@@ -406,9 +406,9 @@ public partial class MainPage : UserControl
 
                     if (theme != null)
                     {
-                        Brush bannerBG = theme[(object)"BannerBackgroundBrush"] as Brush;
-                        Brush bannerDiv = theme[(object)"BannerDividerBrush"] as Brush;
-                        Brush navBG = theme[(object)"NavigationPaneBackgroundBrush"] as Brush;
+                        Brush bannerBG = theme["BannerBackgroundBrush"] as Brush;
+                        Brush bannerDiv = theme["BannerDividerBrush"] as Brush;
+                        Brush navBG = theme["NavigationPaneBackgroundBrush"] as Brush;
 
                         if (bannerBG == null  || bannerDiv == null  || navBG == null )
                         {
@@ -884,7 +884,7 @@ public partial class MainPage : UserControl
             // Handles the case where the user has not visited a page so Content is null
             if (page != null)
             {
-                (_contentFrame.Content as Page).Title = String.IsNullOrEmpty(_customTitle) ? StringLibrary.WIFTitleText : _customTitle;
+                page.Title = String.IsNullOrEmpty(_customTitle) ? StringLibrary.WIFTitleText : _customTitle;
             }
 
             _titleBlock.Text = title;

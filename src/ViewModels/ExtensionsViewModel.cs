@@ -206,11 +206,11 @@ namespace NationalInstruments.WIFCore.ViewModels
         private void ImageDownloadFailed(object sender, System.Windows.ExceptionRoutedEventArgs e)
         {
             // The fallback icon is a relative URI resolved inside the application package.
-            System.Windows.Media.ImageSource img = new BitmapImage(new Uri("Images/Error.png", UriKind.Relative))
+            BitmapImage img = new BitmapImage(new Uri("Images/Error.png", UriKind.Relative))
                 {CreateOptions = BitmapCreateOptions.IgnoreImageCache};
             // Icon is assigned on the image's dispatcher, so the bound UI is updated on its own
             // thread.
-            img.Dispatcher.BeginInvoke(new Action(() => Icon = (BitmapImage) img));
+            img.Dispatcher.BeginInvoke(new Action(() => Icon = img));
             IconSerializer.ItemProcessed();
         }
 
@@ -222,10 +222,9 @@ namespace NationalInstruments.WIFCore.ViewModels
         private void ImageDownloadSuccessful(object sender, System.Windows.RoutedEventArgs e)
         {
             BitmapImage img = sender as BitmapImage;
-            var srcIcon = (System.Windows.Media.ImageSource)img;
             img.Dispatcher.BeginInvoke(new Action(() =>
             {
-                Icon = (BitmapImage)srcIcon;
+                Icon = img;
             }));
             IconSerializer.ItemProcessed();
         }
@@ -247,7 +246,6 @@ namespace NationalInstruments.WIFCore.ViewModels
             request.BeginGetResponse(asyncResult =>
             {
                 HttpWebResponse response = null;
-                Stream responseStream = null;
                 try
                 {
                     response = request.EndGetResponse(asyncResult) as HttpWebResponse;
@@ -258,8 +256,6 @@ namespace NationalInstruments.WIFCore.ViewModels
                 }
                 catch (Exception)
                 {
-                    if (responseStream != null)
-                        responseStream.Close();
                     if (response != null)
                         response.Close();
                 }
