@@ -346,11 +346,11 @@ public partial class MainPage : UserControl
         {
             foreach (string uri in personality.BlackList)
             {
-                ExtensionsViewModel whiteListedVM = ExtensionsViewModel.FindExtension(uri);
+                ExtensionsViewModel blackListedVM = ExtensionsViewModel.FindExtension(uri);
 
-                if (whiteListedVM != null)
+                if (blackListedVM != null)
                 {
-                    _blackList.Add(whiteListedVM);
+                    _blackList.Add(blackListedVM);
                 }
             }                
         }
@@ -729,24 +729,24 @@ public partial class MainPage : UserControl
         });
     }
 
-    private bool ShouldShowExtension(ExtensionsViewModel @extension)
+    private bool ShouldShowExtension(ExtensionsViewModel extension)
     {
         // If the extension is not enabled, it will not be visible to anyone.
-        if (@extension == null || !@extension.IsEnabled)
+        if (extension == null || !extension.IsEnabled)
         {
             return false;
         }
 
         // The blacklist is checked before any permission test, so a blacklisted extension stays
         // hidden even for a user with every permission.
-        if (_blackList.Contains(@extension))
+        if (_blackList.Contains(extension))
         {
             return false;
         }
 
         // The built-in Home page is shown only when no custom home page replaced it. Otherwise the
         // custom home extension's own button stands in for it.
-        if (@extension.ControlName == "Home")
+        if (extension.ControlName == "Home")
         {
             if (!_customHomePage)
             {
@@ -757,14 +757,14 @@ public partial class MainPage : UserControl
                 return false;
             }
         }
-        else if (@extension.ControlName == "Extensions" 
+        else if (extension.ControlName == "Extensions" 
                 && _deviceInfoViewModel.ReadOnlyFileSystem)
         {
             return false;
         }
-        else if (@extension != null)
+        else if (extension != null)
         {
-            string[] permissions = @extension.Permissions;
+            string[] permissions = extension.Permissions;
 
             if (permissions != null && permissions.Length > 0)
             {
@@ -795,7 +795,7 @@ public partial class MainPage : UserControl
         return false;
     }
 
-    private bool ShouldDisplayExtensionContent(ExtensionsViewModel @extension)
+    private bool ShouldDisplayExtensionContent(ExtensionsViewModel extension)
     {
         // Allow users to browse content when access control is either disabled or open.
         if (_authClient.SecurityStatus == NIAuthenticator.BackendSecurityStatus.Disabled
@@ -804,7 +804,7 @@ public partial class MainPage : UserControl
             return true;
         }
 
-        return ShouldShowExtension(@extension);
+        return ShouldShowExtension(extension);
     }
     #endregion Security Handlers
 

@@ -55,9 +55,9 @@ namespace NationalInstruments.WIFCore.Utilities
         {
             ProcessSerializer serializer = o as ProcessSerializer;
 
-            bool lupe = true;
+            bool running = true;
 
-            while (lupe)
+            while (running)
             {
                 try
                 {
@@ -79,7 +79,7 @@ namespace NationalInstruments.WIFCore.Utilities
                     }
                     else if (head.op == "stop") 
                         {
-                            lupe = false;
+                            running = false;
                             // A stop item is removed here; process items are removed by the
                             // callback just before their action runs.
                             serializer.Dequeue();

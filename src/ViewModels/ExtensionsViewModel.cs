@@ -234,8 +234,8 @@ namespace NationalInstruments.WIFCore.ViewModels
         /// need to assign to an ExtensionsViewModel.
         /// </summary>
         /// <param name="uri">The location of the file.</param>
-        /// <param name="d">The callback to assign the text.</param>
-        private void AssignStringFromRemoteFile(Uri uri, SendOrPostCallback d)
+        /// <param name="callback">The callback to assign the text.</param>
+        private void AssignStringFromRemoteFile(Uri uri, SendOrPostCallback callback)
         {
             // Captured on the calling thread so the callback runs back on it. The constructor must
             // therefore run where a SynchronizationContext exists.
@@ -252,7 +252,7 @@ namespace NationalInstruments.WIFCore.ViewModels
 
                     // Ownership of the response passes to the callback, which closes it. On any
                     // exception nothing is posted and the view model keeps its defaults.
-                    context.Post(d, response);
+                    context.Post(callback, response);
                 }
                 catch (Exception)
                 {
@@ -437,11 +437,11 @@ namespace NationalInstruments.WIFCore.ViewModels
             var changeRequest = NIAuthenticator.Instance.CreateWebRequest(new Uri(serviceUri));
             changeRequest.Method = "POST";
             changeRequest.ContentType = "application/x-www-form-urlencoded";
-            changeRequest.BeginGetRequestStream(asTask =>
+            changeRequest.BeginGetRequestStream(asyncResult =>
             {
                 try
                 {
-                    var stream = changeRequest.EndGetRequestStream(asTask);
+                    var stream = changeRequest.EndGetRequestStream(asyncResult);
                     var writer = new StreamWriter(stream);
                     // The form body is "&IsEnabled=True" or "&IsEnabled=False". The value is read from
                     // the property when the request stream opens.
@@ -549,14 +549,14 @@ namespace NationalInstruments.WIFCore.ViewModels
         /// <summary>
         /// Raise PropertyChanged event if there are subscribers.
         /// </summary>
-        /// <param name="p">Property.</param>
-        private void NotifyPropertyChanged(string p)
+        /// <param name="propertyName">Property.</param>
+        private void NotifyPropertyChanged(string propertyName)
         {
             // Handlers are invoked on the calling thread. Callers in this class reach it through
             // the captured context or the dispatcher.
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(p));
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
